@@ -154,10 +154,10 @@ namespace WebHelper
             string cookies = "";
             // Throws if no page has been opened yet, because the driver is only created by Get or
             // GotoUrl.
-            var CookiesLst = driver.Manage().Cookies;
-            for (int i = 0; i < CookiesLst.AllCookies.Count; i++)
+            var CookiesLst = driver.Manage().Cookies.AllCookies;
+            for (int i = 0; i < CookiesLst.Count; i++)
             {
-                cookies += CookiesLst.AllCookies[i].Name + "=" + CookiesLst.AllCookies[i].Value + ";";
+                cookies += CookiesLst[i].Name + "=" + CookiesLst[i].Value + ";";
             }
             return cookies;
         }
@@ -324,7 +324,7 @@ namespace WebHelper
             service.LoadImages = this.bShowImg;
             service.IgnoreSslErrors = false;
             service.DiskCache = true;
-            service.LocalStoragePath = Environment.CurrentDirectory + "\\Selenium\\Cache\\";
+            service.LocalStoragePath = Path.Combine(Environment.CurrentDirectory, "Selenium", "Cache");
 
             if (bProxy)
             {
@@ -429,9 +429,9 @@ namespace WebHelper
             //代理设置
             profile.SetPreference("network.proxy.type", Convert.ToInt32(this.bProxy));
             profile.SetPreference("network.proxy.http", sProxyIP);
-            profile.SetPreference("network.proxy.http_port", sProxyPort);
+            profile.SetPreference("network.proxy.http_port", Convert.ToInt32(sProxyPort));
             profile.SetPreference("network.proxy.ssl", sProxyIP);
-            profile.SetPreference("network.proxy.ssl_port", sProxyPort);
+            profile.SetPreference("network.proxy.ssl_port", Convert.ToInt32(sProxyPort));
             profile.SetPreference("username", sProxyUserName);
             profile.SetPreference("password", sProxyPassWord);
             profile.SetPreference("network.proxy.share_proxy_settings", true);
