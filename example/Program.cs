@@ -12,7 +12,6 @@ class Program
         Console.WriteLine(web.Get(url, "", args.Length > 2 ? args[2] : ""));
         if (args.Length > 3)
         {
-            web.sCookies = args[3];
             web.SetCookie(args[3], url);
             web.GotoUrl(url);
         }

@@ -167,15 +167,15 @@ namespace WebHelper
         /// </summary>
         public void SetCookie(string sCookie,string sUrl)
         {
-            // Only runs when the public sCookies field is non-empty. The page is opened first
+            // Only runs when sCookie is non-empty. The page is opened first
             // because cookies can only be added for the domain currently loaded.
-            if (this.sCookies != "")
+            if (sCookie != "")
             {
                 driver.Url = sUrl;
                 // Expects "name=value;name=value". Items without exactly one '=' are skipped,
                 // including empty items from a trailing ';' and values that themselves contain
                 // '='.
-                string[] ArrCookie = this.sCookies.Split(';');
+                string[] ArrCookie = sCookie.Split(';');
                 foreach (var strCookie in ArrCookie)
                 {
                     var ArrCookieItem = strCookie.Split('=');
@@ -281,7 +281,7 @@ namespace WebHelper
         {
 
             // 0 selects PhantomJS, 1 selects Chrome and 2 selects Firefox. Any other value builds
-            // PhantomJS and stores 1.
+            // PhantomJS and stores 0.
             switch (WebDriverType)
             {
                 case 0:
@@ -291,7 +291,7 @@ namespace WebHelper
                 case 2:
                     return CreateFirefoxDriver();
                 default:
-                    WebDriverType = 1;
+                    WebDriverType = 0;
                     return CreatePhantomJSDriver();
             }
         }
@@ -345,7 +345,7 @@ namespace WebHelper
             var options = new OpenQA.Selenium.Chrome.ChromeOptions();
             // Adds the user agent and the sandbox and GPU switches. Some of these are repeated
             // below with a "--" prefix.
-            options.AddArguments(new List<string>() { "no-sandbox", "disable-gpu", "user-agent='" + sUserAgent + "'" });
+            options.AddArguments(new List<string>() { "no-sandbox", "disable-gpu", "user-agent=" + sUserAgent });
             if (bHeadLess)
             {
                 options.AddArgument("headless");

@@ -82,16 +82,15 @@ namespace WebHelper.Tests
         }
 
         [Fact]
-        public void SetCookie_SendsOnlyWellFormedPairs_AndNothingWhenSCookiesIsEmpty()
+        public void SetCookie_SendsOnlyWellFormedPairsOfItsArgument()
         {
             var web = Open(1);
             web.Get(server.Url, "", "");
-            web.SetCookie("a=1", server.Url);
+            web.SetCookie("", server.Url);
             web.GotoUrl(server.Url + "none");
             Assert.Equal("", server.Header("/none", "Cookie"));
 
-            web.sCookies = "a=1;b=2;c=x=y";
-            web.SetCookie(web.sCookies, server.Url);
+            web.SetCookie("a=1;b=2;c=x=y", server.Url);
             web.GotoUrl(server.Url + "some");
             Assert.Equal(new[] { "a=1", "b=2" }, server.Header("/some", "Cookie").Split(';').Select(c => c.Trim()).OrderBy(c => c));
         }
@@ -101,8 +100,7 @@ namespace WebHelper.Tests
         {
             var web = Open(1);
             web.Get(server.Url, "", "");
-            web.sCookies = "a=1;b=2;c=3;d=4";
-            web.SetCookie(web.sCookies, server.Url);
+            web.SetCookie("a=1;b=2;c=3;d=4", server.Url);
             server.Headers = "Set-Cookie: s=5\r\n";
             web.GotoUrl(server.Url + "set");
             string cookies = web.GetCookie();
