@@ -228,7 +228,7 @@ namespace WebHelper
                             // page source is still read.
                             wait.Until(driver => (((IJavaScriptExecutor)driver).ExecuteScript("return jQuery.active").ToString() == "0"));    //等待只执行完成JS方法
                         }
-                        catch (Exception ex)
+                        catch (Exception)
                         {
 
                         }
@@ -240,7 +240,7 @@ namespace WebHelper
                     // When the exception carries this HResult the browser session is torn down and
                     // a fresh driver is built before the retry, so the second attempt never reuses
                     // that driver.
-                    if (ex.HResult.ToString().Equals("-2146233088"))
+                    if (ex.HResult == -2146233088)
                     {
                         this.DisposableWebDirver();
                         this.driver = this.CreateDriver();
