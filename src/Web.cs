@@ -8,7 +8,7 @@ namespace WebHelper
 {
     public class Web
     {
-        #region 公共方法
+        #region 字段
 
         IWebDriver driver = null;
 
